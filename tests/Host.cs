@@ -189,7 +189,11 @@ namespace ThrowAssist.Tests
 
         public static float Gap(Vector3 p, Collider c)
         {
-            Bounds b = c.bounds;
+            return Gap(p, c.bounds);
+        }
+
+        public static float Gap(Vector3 p, Bounds b)
+        {
             return Vector3.Distance(p, Vector3.Min(Vector3.Max(p, b.min), b.max));
         }
     }

@@ -187,6 +187,19 @@ namespace ThrowAssist.Tests
             return best;
         }
 
+        /// <summary>Steps the flight until the object passes the plane z = const, and gives where it crossed.</summary>
+        public static Vector3 Crossing(FVRPhysicalObject obj, float z)
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                Vector3 before = obj.transform.position;
+                World.Step(0.02f);
+                Vector3 after = obj.transform.position;
+                if (after.z >= z) return Vector3.Lerp(before, after, (z - before.z) / (after.z - before.z));
+            }
+            throw new Xunit.Sdk.XunitException("never reached z = " + z);
+        }
+
         public static float Gap(Vector3 p, Collider c)
         {
             return Gap(p, c.bounds);

@@ -114,7 +114,6 @@ namespace FistVR
         public Rigidbody RootRigidbody { get { return GetComponent<Rigidbody>(); } }
 
         /// <summary>The release: the object leaves the hand with the hand's motion.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void EndInteraction(FVRViveHand hand)
         {
             base.EndInteraction(hand);
@@ -127,7 +126,6 @@ namespace FistVR
             if (MP != null && MP.IsMeleeWeapon) MP.MeleeEndInteraction(hand);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetQuickBeltSlot(FVRQuickBeltSlot slot)
         {
             QuickbeltSlot = slot;
@@ -155,6 +153,7 @@ namespace FistVR
             }
 
             /// <summary>The game's melee release, whose auto-aim is not rebuilt here.</summary>
+            // Not inlined, or the release would run this body past the plugin's prefix.
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void MeleeEndInteraction(FVRViveHand hand) { }
         }
@@ -219,7 +218,6 @@ namespace FistVR
         public Vector3 GetMostRelevantPoint() { return transform.position; }
 
         // The Sosig takes up its AI entity and its sense of friend and foe.
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Start()
         {
             if (E == null) E = GetComponent<AIEntity>();
@@ -227,7 +225,6 @@ namespace FistVR
             if (Agent == null) Agent = GetComponent<NavMeshAgent>();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SosigDies()
         {
             BodyState = SosigBodyState.Dead;

@@ -222,7 +222,6 @@ namespace FistVR
         {
             if (E == null) E = GetComponent<AIEntity>();
             if (Priority == null) Priority = new SosigPriority(this);
-            if (Agent == null) Agent = GetComponent<NavMeshAgent>();
         }
 
         public void SosigDies()

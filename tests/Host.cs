@@ -175,15 +175,27 @@ namespace ThrowAssist.Tests
             return Quaternion.AngleAxis(degreesOff, Vector3.up) * (dir * speed) + Vector3.up * 1.5f;
         }
 
-        /// <summary>Steps the flight and gives how close the object's centre came to the collider.</summary>
-        public static float ClosestApproach(FVRPhysicalObject obj, Collider target, float seconds)
+        /// <summary>
+        /// Steps the flight for the given frames (running the host's move first, if any) and gives how
+        /// close the object's centre came to the target, as gap measures it.
+        /// </summary>
+        public static float ClosestApproach(FVRPhysicalObject obj, Func<Vector3, float> gap, int frames, Action move = null)
         {
             float best = float.MaxValue;
-            for (float t = 0f; t < seconds; t += 0.02f)
+            for (int i = 0; i < frames; i++)
             {
+                if (move != null) move();
                 World.Step(0.02f);
-                best = Math.Min(best, Gap(obj.transform.position, target));
+                best = Math.Min(best, gap(obj.transform.position));
             }
+            return best;
+        }
+
+        /// <summary>How far a point is from the nearest limb of the Sosig.</summary>
+        public static float GapToSosig(Vector3 p, Sosig s)
+        {
+            float best = float.MaxValue;
+            foreach (SosigLink l in s.Links) best = Math.Min(best, Gap(p, l.GetComponent<Collider>()));
             return best;
         }
 

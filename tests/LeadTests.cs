@@ -50,7 +50,7 @@ namespace ThrowAssist.Tests
             {
                 WalkStep(s);
                 Vector3 p = knife.transform.position;
-                foreach (SosigLink l in s.Links) toWalker = Mathf.Min(toWalker, Host.Gap(p, l.GetComponent<Collider>()));
+                toWalker = Mathf.Min(toWalker, Host.GapToSosig(p, s));
                 foreach (Bounds b in stood) toStood = Mathf.Min(toStood, Host.Gap(p, b));
             }
             if (lead > 0f) Assert.True(toWalker < 0.3f, "missed the walker by " + toWalker);

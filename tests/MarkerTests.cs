@@ -82,12 +82,7 @@ namespace ThrowAssist.Tests
             AimMarker m = Assert.Single(AimMarker.GetAll());
             Assert.Same(crate.transform, m.Anchor);
             Host.Release(_knife, _right, Host.Toward(_right, m.Position, 5f, 4f));
-            float best = float.MaxValue;
-            for (int i = 0; i < 50; i++)
-            {
-                World.Step(0.02f);
-                best = Mathf.Min(best, Vector3.Distance(_knife.transform.position, m.Position));
-            }
+            float best = Host.ClosestApproach(_knife, p => Vector3.Distance(p, m.Position), 50);
             Assert.True(best < 0.15f, "closest approach " + best);
         }
 
@@ -154,12 +149,7 @@ namespace ThrowAssist.Tests
             Host.Release(_knife, _right, Host.Toward(_right, new Vector3(-0.6f, 1.2f, 4f), 5f, 0f));
 
             Assert.Contains("marker on a Sosig takes priority", Host.Log.ToString());
-            float best = float.MaxValue;
-            for (int i = 0; i < 50; i++)
-            {
-                World.Step(0.02f);
-                best = Mathf.Min(best, Vector3.Distance(_knife.transform.position, m.Position));
-            }
+            float best = Host.ClosestApproach(_knife, p => Vector3.Distance(p, m.Position), 50);
             Assert.True(best < 0.15f, "closest approach " + best);
         }
 
@@ -174,12 +164,7 @@ namespace ThrowAssist.Tests
             Host.Release(_knife, _right, Host.Toward(_right, new Vector3(0f, 1.2f, 8f), 5f, 2f));
 
             Assert.Contains("marker blocked by Blocker", Host.Log.ToString());
-            float best = float.MaxValue;
-            for (int i = 0; i < 40; i++)
-            {
-                World.Step(0.02f);
-                foreach (SosigLink l in near.Links) best = Mathf.Min(best, Host.Gap(_knife.transform.position, l.GetComponent<Collider>()));
-            }
+            float best = Host.ClosestApproach(_knife, p => Host.GapToSosig(p, near), 40);
             Assert.True(best < 0.15f, "closest approach " + best);
         }
 
@@ -207,13 +192,7 @@ namespace ThrowAssist.Tests
 
             Host.Release(_knife, _right, Host.Toward(_right, m.Position, 5f, 2f));
 
-            float best = float.MaxValue;
-            for (int i = 0; i < 50; i++)
-            {
-                crate.transform.position += walk;
-                World.Step(0.02f);
-                best = Mathf.Min(best, Vector3.Distance(_knife.transform.position, m.Position));
-            }
+            float best = Host.ClosestApproach(_knife, p => Vector3.Distance(p, m.Position), 50, () => crate.transform.position += walk);
             Assert.True(best < 0.15f, "closest approach " + best);
         }
 

@@ -28,12 +28,7 @@ namespace ThrowAssist.Tests
 
             Assert.NotEqual(thrown, solved);
             Assert.Equal(0f, knife.RootRigidbody.drag);
-            float best = float.MaxValue;
-            for (int i = 0; i < 60; i++)
-            {
-                World.Step(0.02f);
-                foreach (SosigLink l in s.Links) best = Mathf.Min(best, Host.Gap(knife.transform.position, l.GetComponent<Collider>()));
-            }
+            float best = Host.ClosestApproach(knife, p => Host.GapToSosig(p, s), 60);
             Assert.True(best < 0.15f, "closest approach " + best);
         }
 
@@ -98,7 +93,7 @@ namespace ThrowAssist.Tests
 
             Assert.True(flat.magnitude > low.magnitude + 0.5f, low + " -> " + flat);
             Assert.True(flat.y / flat.magnitude < low.y / low.magnitude);
-            Assert.True(Host.ClosestApproach(knife, bar, 0.8f) > 0.1f);
+            Assert.True(Host.ClosestApproach(knife, p => Host.Gap(p, bar), 40) > 0.1f);
         }
     }
 }

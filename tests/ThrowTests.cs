@@ -48,10 +48,7 @@ namespace ThrowAssist.Tests
             float speed = 5f, off = 5f;
             switch (rule)
             {
-                case "live grenade":
-                    obj = Host.Weapon<PinnedGrenade>("Grenade");
-                    Plugin.BlacklistNames.Value = "";
-                    break;
+                case "live grenade": obj = Host.Weapon<PinnedGrenade>("Grenade"); break;
                 case "attachment": obj = Host.Weapon<FVRFireArmAttachment>("Bayonet"); break;
                 case "NeverAssist": Plugin.BlacklistNames.Value = "Scope, kni"; break;
                 case "NeverAssistTypes": Plugin.BlacklistTypes.Value = "FVRPhysicalObject"; break;

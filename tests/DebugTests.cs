@@ -30,7 +30,7 @@ namespace ThrowAssist.Tests
         FVRMeleeWeapon Throw()
         {
             FVRMeleeWeapon knife = Host.Weapon<FVRMeleeWeapon>("Knife");
-            Host.Release(knife, _right, Host.Toward(_right, new Vector3(0f, 1.2f, 6f), 5f, 3f));
+            Host.ThrowAtChest(knife, _right);
             return knife;
         }
 
@@ -38,9 +38,7 @@ namespace ThrowAssist.Tests
         public void TrajectoryRunsFromTheReleaseToTheAimAndGoesAfterTheFlight()
         {
             Plugin.DebugDrawTrajectory.Value = true;
-            FVRMeleeWeapon knife = Host.Weapon<FVRMeleeWeapon>("Knife");
-            Host.Release(knife, _right, Host.Toward(_right, new Vector3(0f, 1.2f, 6f), 5f, 3f));
-            Vector3 released = knife.transform.position;
+            Vector3 released = Throw().transform.position;
 
             LineRenderer arc = Assert.Single(Lines(17));
             Vector3 aim = Middle(Lines(2).First(l => Mathf.Abs(Length(l) - 0.24f) < 0.001f));
@@ -81,11 +79,7 @@ namespace ThrowAssist.Tests
         {
             Plugin.DebugDrawTargeting.Value = true;
             SosigLink head = _sosig.Links[0];
-            GameObject helmet = Host.Make("Helmet", new Vector3(0f, 1.665f, 6f), head.transform);
-            Host.Box(helmet, new Vector3(0.27f, 0.19f, 0.27f), "AgentBody");
-            SosigWearable w = helmet.AddComponent<SosigWearable>();
-            w.L = head;
-            w.MeleeDamMult_Piercing = 0.1f;
+            Host.Wear(head, "Helmet", new Vector3(0f, 1.665f, 6f), new Vector3(0.27f, 0.19f, 0.27f), 0.1f);
 
             Throw();
 

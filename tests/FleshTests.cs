@@ -22,22 +22,10 @@ namespace ThrowAssist.Tests
             _sosig = Host.Sosig(new Vector3(0f, 0f, 6f));
         }
 
-        // A wearable under the limb with its own collider, tied to the link.
-        SosigWearable Wear(SosigLink link, string name, Vector3 centre, Vector3 size, float piercing)
-        {
-            GameObject go = Host.Make(name, centre, link.transform);
-            Host.Box(go, size, "AgentBody");
-            SosigWearable w = go.AddComponent<SosigWearable>();
-            w.S = _sosig;
-            w.L = link;
-            w.MeleeDamMult_Piercing = piercing;
-            return w;
-        }
-
         // Covers the head from just under its middle to above its top.
         SosigWearable Helmet(float piercing)
         {
-            return Wear(Head, "Helmet", new Vector3(0f, 1.665f, 6f), new Vector3(0.27f, 0.19f, 0.27f), piercing);
+            return Host.Wear(Head, "Helmet", new Vector3(0f, 1.665f, 6f), new Vector3(0.27f, 0.19f, 0.27f), piercing);
         }
 
         Vector3 ThrowAtHead(string name = "Knife")
@@ -86,7 +74,7 @@ namespace ThrowAssist.Tests
             if (rule == "blunt") name = "Hammer";
             if (rule == "armour everywhere")
                 foreach (SosigLink l in _sosig.Links)
-                    Wear(l, "Plate", l.transform.position, l.GetComponent<BoxCollider>().size * 1.1f, 0.1f);
+                    Host.Wear(l, "Plate", l.transform.position, l.GetComponent<BoxCollider>().size * 1.1f, 0.1f);
 
             Vector3 hit = ThrowAtHead(name);
 
@@ -96,7 +84,7 @@ namespace ThrowAssist.Tests
         [Fact]
         public void CoveredLimbFallsBackToANeighbour()
         {
-            Wear(Head, "Helmet", Head.transform.position, new Vector3(0.3f, 0.35f, 0.3f), 0.1f);
+            Host.Wear(Head, "Helmet", Head.transform.position, new Vector3(0.3f, 0.35f, 0.3f), 0.1f);
 
             Vector3 hit = ThrowAtHead();
 

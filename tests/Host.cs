@@ -134,6 +134,18 @@ namespace ThrowAssist.Tests
             return link;
         }
 
+        /// <summary>A wearable under the limb with its own collider, tied to the link.</summary>
+        public static SosigWearable Wear(SosigLink link, string name, Vector3 centre, Vector3 size, float piercing)
+        {
+            GameObject go = Make(name, centre, link.transform);
+            Box(go, size, "AgentBody");
+            SosigWearable w = go.AddComponent<SosigWearable>();
+            w.S = link.S;
+            w.L = link;
+            w.MeleeDamMult_Piercing = piercing;
+            return w;
+        }
+
         /// <summary>A blade 30 cm long along its local z, thin across x, as the game's prefab would have it.</summary>
         public static T Weapon<T>(string name) where T : FVRPhysicalObject
         {
@@ -166,6 +178,15 @@ namespace ThrowAssist.Tests
         {
             hand.CurrentInteractable = obj;
             obj.IsHeld = true;
+        }
+
+        /// <summary>The chest of a Sosig standing 6 m ahead.</summary>
+        public static readonly Vector3 Chest = new Vector3(0f, 1.2f, 6f);
+
+        /// <summary>Lets go of the object 3 degrees off that chest at 5 m/s, with the hand's spin.</summary>
+        public static Vector3 ThrowAtChest(FVRPhysicalObject obj, FVRViveHand hand, Vector3 spin = default(Vector3))
+        {
+            return Release(obj, hand, Toward(hand, Chest, 5f, 3f), spin);
         }
 
         /// <summary>A throw of the given speed toward the point, turned the given degrees to the right.</summary>

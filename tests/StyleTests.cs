@@ -22,7 +22,7 @@ namespace ThrowAssist.Tests
         FVRMeleeWeapon Throw(string name, Vector3 spin)
         {
             FVRMeleeWeapon w = Host.Weapon<FVRMeleeWeapon>(name);
-            Host.Release(w, _right, Host.Toward(_right, new Vector3(0f, 1.2f, 6f), 5f, 3f), spin);
+            Host.ThrowAtChest(w, _right, spin);
             return w;
         }
 
@@ -85,7 +85,7 @@ namespace ThrowAssist.Tests
             FVRMeleeWeapon star = Host.Weapon<FVRMeleeWeapon>("Shuriken");
             star.RootRigidbody.inertiaTensor = new Vector3(0.0005f, 0.001f, 0.0005f);
             star.RootRigidbody.maxAngularVelocity = 100f;
-            Host.Release(star, _right, Host.Toward(_right, new Vector3(0f, 1.2f, 6f), 5f, 3f));
+            Host.ThrowAtChest(star, _right);
 
             for (int i = 0; i < 25; i++)
             {
@@ -101,7 +101,7 @@ namespace ThrowAssist.Tests
         {
             FVRMeleeWeapon knife = Host.Weapon<FVRMeleeWeapon>("Knife");
             knife.MP.IsLongThrowable = true;
-            Host.Release(knife, _right, Host.Toward(_right, new Vector3(0f, 1.2f, 6f), 5f, 3f), Overhand);
+            Host.ThrowAtChest(knife, _right, Overhand);
             Host.Step(3);
             Assert.False(knife.MP.IsLongThrowable);
 
@@ -117,7 +117,7 @@ namespace ThrowAssist.Tests
         {
             FVRFireArmMagazine mag = Host.Weapon<FVRFireArmMagazine>("Magazine");
             Vector3 spin = new Vector3(0f, 5f, 0f);
-            Vector3 thrown = Host.Toward(_right, new Vector3(0f, 1.2f, 6f), 5f, 3f);
+            Vector3 thrown = Host.Toward(_right, Host.Chest, 5f, 3f);
 
             Vector3 solved = Host.Release(mag, _right, thrown, spin);
 

@@ -9,7 +9,6 @@ namespace ThrowAssist.Tests
     public class ThrowTests
     {
         readonly FVRViveHand _right;
-        static readonly Vector3 Chest = new Vector3(0f, 1.2f, 6f);
 
         public ThrowTests()
         {
@@ -22,7 +21,7 @@ namespace ThrowAssist.Tests
         {
             Sosig s = Host.Sosig(new Vector3(0f, 0f, 6f));
             FVRMeleeWeapon knife = Host.Weapon<FVRMeleeWeapon>("Knife");
-            Vector3 thrown = Host.Toward(_right, Chest, 5f, 5f);
+            Vector3 thrown = Host.Toward(_right, Host.Chest, 5f, 5f);
 
             Vector3 solved = Host.Release(knife, _right, thrown);
 
@@ -60,7 +59,7 @@ namespace ThrowAssist.Tests
                     Assert.DoesNotContain(s, SosigRegistry.GetAll());
                     break;
             }
-            Vector3 thrown = Host.Toward(_right, Chest, speed, off);
+            Vector3 thrown = Host.Toward(_right, Host.Chest, speed, off);
             if (rule == "too slow") thrown = thrown.normalized * speed;
 
             Vector3 after = Host.Release(obj, _right, thrown);
@@ -73,7 +72,7 @@ namespace ThrowAssist.Tests
         public void BarOverTheLowArcGetsAFasterFlatterArcThatClearsIt()
         {
             Host.Sosig(new Vector3(0f, 0f, 6f));
-            Vector3 thrown = Host.Toward(_right, Chest, 5f, 5f);
+            Vector3 thrown = Host.Toward(_right, Host.Chest, 5f, 5f);
             FVRMeleeWeapon first = Host.Weapon<FVRMeleeWeapon>("Knife");
             Vector3 low = Host.Release(first, _right, thrown);
             Vector3 start = first.transform.position;

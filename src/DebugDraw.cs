@@ -227,7 +227,9 @@ namespace ThrowAssist
             mr.sharedMaterial = Mat;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;
-            go.AddComponent<SelfDestruct>().Seconds = seconds;
+            SelfDestruct sd = go.AddComponent<SelfDestruct>();
+            sd.Seconds = seconds;
+            sd.Mesh = mesh;
             Live.Add(go);
             Prune();
         }
@@ -243,6 +245,8 @@ namespace ThrowAssist
         class SelfDestruct : MonoBehaviour
         {
             public float Seconds = 3f;
+            /// <summary>A mesh made for this drawing. Destroying the object does not free it.</summary>
+            public Mesh Mesh;
             float _born;
             /// <summary>
             /// The lifetime is measured from Awake, so Seconds set right after AddComponent counts
@@ -253,6 +257,8 @@ namespace ThrowAssist
             {
                 if (Time.time - _born >= Seconds) Destroy(gameObject);
             }
+            // Runs for the lifetime's end and for Prune alike.
+            void OnDestroy() { if (Mesh != null) Destroy(Mesh); }
         }
 
         static void Prune()

@@ -89,6 +89,11 @@ namespace ThrowAssist.Tests
             Assert.Equal(grid.mesh.vertices.Length, colours.Length);
             Assert.Contains(colours, c => c.g > 0.9f && c.r < 0.5f);
             Assert.Contains(colours, c => c.r > 0.9f && c.g < 0.5f);
+
+            Mesh mesh = grid.mesh;
+            Host.Step(30);
+            Assert.True(grid == null);
+            Assert.True(mesh == null, "the grid's mesh outlived it");
         }
 
         [Fact]

@@ -1406,8 +1406,9 @@ namespace ThrowAssist
             ThrowAssistFlight flight = obj.gameObject.GetComponent<ThrowAssistFlight>();
             if (flight == null) { flight = obj.gameObject.AddComponent<ThrowAssistFlight>(); }
 
-            // Discs get face-normal spin and skip tip alignment entirely.
-            if (IsDiscThrowable(obj)) { ApplyDiscSpin(obj, rb, hand); return; }
+            // Discs got their face-normal spin at release and skip tip alignment entirely. A
+            // second spin would read the spin it set as the throw's and undo DiscSpinInvert.
+            if (IsDiscThrowable(obj)) { return; }
 
             Vector3 flat, along;
             PrincipalAxes(rb, out flat, out along);
